@@ -8,10 +8,27 @@ namespace Solteno.GPS12Usb
 	/// </summary>
 	public class GPS12_DEVSTATE
 	{	
+		public static readonly uint DISCONNECTED = 0x0000;
 		public static readonly uint CONNECTED	 = 0x0001;
 		public static readonly uint UPLOADING	 = 0x0002;
 	}
 	
+	/// <summary>
+	/// Remote control of an emulated device: what it reports on the next reads.
+	/// </summary>
+	public interface IGps12DevEmuParams
+	{
+		void SetRubOscModel(GPS12_OSCMODEL model);
+		void SetGnssRecvModel(GPS12_GNSSMODEL model);
+		void SetRearPanelOption(bool upper, GPS12_OPTIONS option);
+		void SetPowerUseBattery(bool use);
+		void SetPowerCharging(byte charging);
+		void SetPowerActive(GPS12_POWSRC active);
+		void SetPowerHW(GPS12_POWSRC src, bool connected, bool installed);
+		void SetFronOut1PPSto10MHz(bool to10MHz);
+		void SetSysFeatures(uint features);
+	}
+
 	/// <summary>
 	/// GPS12 Device class.
 	/// Base interface, provides Read and Write actions with data structures.

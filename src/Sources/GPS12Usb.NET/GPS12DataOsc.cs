@@ -7,6 +7,22 @@ namespace Solteno.GPS12Usb
 		SXO
 	}
 
+	public enum GPS12_OSCMODE : byte
+	{
+		AUTOMATIC,
+		DISBYEXT,
+		MANHOVER
+	}
+
+	public enum GPS12_OSCSTATE : byte
+	{
+		WARMINGUP,
+		DISBYGPS,
+		HOLDOVER,
+		DISBYEXT,
+		MANHOVER
+	}
+
 	public class GPS12DataOsc
 	{
 		public GPS12_OSCMODE Mode;

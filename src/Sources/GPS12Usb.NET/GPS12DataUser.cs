@@ -2,6 +2,17 @@ using System;
 
 namespace Solteno.GPS12Usb
 {
+	public enum GPS12_FRONTOUT : byte
+	{
+		MHZ2048
+	}
+
+	public enum GPS12_OPTIONS : byte
+	{
+		NONE,
+		EXTREF
+	}
+
 	public class GPS12DataUser
 	{
 		private const int m_TimeZoneStep = 30;

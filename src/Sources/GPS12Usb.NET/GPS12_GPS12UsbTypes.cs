@@ -21,7 +21,10 @@ namespace Solteno.GPS12Usb
 		DIFFTYPES,
 		SAMEVERSION,
 		LOWERVERSION,
-		UPLOADFAIL
+		UPLOADFAIL,
+		OK,
+		COMMERROR,
+		CHECKING
 	}
 
 	public enum GPS12_LDRSTATE : byte
@@ -31,14 +34,34 @@ namespace Solteno.GPS12Usb
 		UPLOADING,
 		FINISHING,
 		FINISHED,
-		ERROR
+		ERROR,
+		STARTING,
+		CHECKING
 	}
 
 	public enum GPS12_HEXTYPE : byte
 	{
 		NODEVICE,
 		FW,
-		LP
+		LP,
+		LDR
+	}
+
+	/// <summary>Indexes of the unit's memory table (XDATA blocks)</summary>
+	public enum GPS12_XMEM
+	{
+		OSC = 1,
+		POWERS = 5,
+		GFAILC = 9
+	}
+
+	/// <summary>Memory pages: XDATA, and the flash pages (page 2 holds the system store)</summary>
+	public enum GPS12_PAGE : byte
+	{
+		XDATA = 0,
+		BOOT = 1,
+		LOADER = 3,
+		LANGUAGE = 4
 	}
 
 	public class GPS12_DATE

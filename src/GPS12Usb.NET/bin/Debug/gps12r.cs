@@ -28,7 +28,10 @@ internal class Gps12DeviceTarget : IGps12Dev
         info.Progress = 0;
 
         if (!m_LdrParser.Parse(info.Path))
+        {
+            info.Result = m_LdrParser.LastError;
             return false; // info.Result is set in Parse()
+        }
 
         info.Result = m_LdrParser.LastError;
         info.Type = m_LdrParser.Type;
@@ -67,7 +70,7 @@ internal class Gps12DeviceTarget : IGps12Dev
             return GPS12_PAGE.BOOT;
         else if (GPS12_HEXTYPE.LDR == type)
             return GPS12_PAGE.LOADER;
-        else if (GPS12_HEXTYPE.LNGPACK == type)
+        else if (GPS12_HEXTYPE.LP == type)
             return GPS12_PAGE.LANGUAGE;
         else
             return GPS12_PAGE.XDATA;
@@ -1135,6 +1138,10 @@ internal class Gps12DeviceTarget : IGps12Dev
         for (int i = 0; i < Alarm.Setup.Length; i++)
             Alarm.Setup[i] = GPS12_ALASETUP.NOURGENT;
 
+        result = AlarmWrite(bFlash) && AlarmRead(bFlash);
+        for (int i = 0; i < Alarm.Setup.Length; i++)
+            result &= Alarm.Setup[i] == GPS12_ALASETUP.NOURGENT;
+
         return TestsFormatResult("Alarm", result, bFlash);
     }
 
@@ -1160,7 +1167,7 @@ internal class Gps12DeviceTarget : IGps12Dev
     {
         bool result = false;
 
-        User.TimeZone = 3;
+        User.TimeZone = 180;
         User.FrontOutputs = GPS12_FRONTOUT.MHZ2048;
         User.ExtRef = true;
 
@@ -1168,7 +1175,7 @@ internal class Gps12DeviceTarget : IGps12Dev
         System.Threading.Thread.Sleep(100);
         if (result && UserRead(bFlash))
         {
-            result = User.TimeZone == 3;
+            result = User.TimeZone == 180;
             result &= User.FrontOutputs == GPS12_FRONTOUT.MHZ2048;
             result &= User.ExtRef == true;
         }
@@ -1486,10 +1493,10 @@ internal class Gps12DeviceTarget : IGps12Dev
             buff[index + 2]
         }, 0);
         // Get North, South, East or West from MSB bit of minutes
-        if (coord.min < 0)
-            coord.type = latitude ? GPS12_COORDS.TYPE.SOUTH : GPS12_COORDS.TYPE.WEST;
+        if ((coord.min & 0x80) != 0)
+            coord.type = latitude ? GPS12_COORDS.TYPE.S : GPS12_COORDS.TYPE.W;
         else
-            coord.type = latitude ? GPS12_COORDS.TYPE.NORTH : GPS12_COORDS.TYPE.EAST;
+            coord.type = latitude ? GPS12_COORDS.TYPE.N : GPS12_COORDS.TYPE.E;
         // To fix minutes we need to set 0 as the MSB Bit from it
         coord.min &= 0x7F;
     }
