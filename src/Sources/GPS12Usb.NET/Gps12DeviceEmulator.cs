@@ -118,7 +118,7 @@ namespace Solteno.GPS12Usb
 
 		public Gps12DeviceEmulator(bool connected)
 		{
-			string str = GetHashCode().ToString();
+			string str = ((uint)GetHashCode()).ToString();
 			if (str.Length > 6)
 				str = str.Remove(6, str.Length - 6);
 			m_Syst.m_SerialNum = Convert.ToUInt32(str);
