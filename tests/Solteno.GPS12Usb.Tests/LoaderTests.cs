@@ -22,16 +22,10 @@ public class LoaderTests
 		return new GPS12_LdrInfo { Path = path };
 	}
 
-	static IGps12Dev Plug()
-	{
-		Stub.gps12stub_units(1);
-		return Gps12DevsManager.GetTargetDevices().Single();
-	}
-
 	[Fact]
 	public void MainFirmwareIsWrittenToTheBootPageAndFinalized()
 	{
-		var d = Plug();
+		var d = Stub.Plug();
 		// Segment 0x0800 puts offset 0 at unit address 0x8000; constants: version 3.1, type FW
 		var info = HexFile(Record(2, 0, 0x08, 0x00), Record(0, 0, 0x02, 0x80, 0x00), Record(4, 0, 0, 0), Record(0, 0xFFE2, 3, 1, (byte)GPS12_HEXTYPE.FW, 0));
 
@@ -55,7 +49,7 @@ public class LoaderTests
 	[Fact]
 	public void LanguagePackTakesTheAuxPathToItsOwnPage()
 	{
-		var d = Plug();
+		var d = Stub.Plug();
 		var info = HexFile(Record(0, 0x9000, 0x55), Record(0, 0xFFE2, 2, 4, (byte)GPS12_HEXTYPE.LP, 5));
 
 		Assert.True(d.LoaderInit(info));
@@ -78,7 +72,7 @@ public class LoaderTests
 	[InlineData(":020000040001F9", GPS12_LDRERRS.BADFILE)] // linear base 0x10000 puts the next record above it
 	public void BadFilesAreRefused(string record, GPS12_LDRERRS error)
 	{
-		var d = Plug();
+		var d = Stub.Plug();
 		var info = record == "missing" ? new GPS12_LdrInfo { Path = "missing.hex" } : HexFile(record, Record(0, 0x8000, 1));
 		info.Result = GPS12_LDRERRS.OK;
 

@@ -1,4 +1,7 @@
+using System;
+using System.Linq;
 using System.Runtime.InteropServices;
+using Solteno.GPS12Usb;
 
 /// <summary>Control of the stand-in units (stubs/gps12stub.c), loaded as hid.dll like the library's own calls</summary>
 static class Stub
@@ -21,6 +24,14 @@ static class Stub
 		byte[] data = new byte[len];
 		gps12stub_read(unit, page, addr, data, len);
 		return data;
+	}
+
+	/// <summary>Plugs one new unit, lets the test set its memory, and connects it as a caller does</summary>
+	public static IGps12Dev Plug(Action<int> setup = null)
+	{
+		gps12stub_units(1);
+		setup?.Invoke(0);
+		return Gps12DevsManager.GetTargetDevices().Single();
 	}
 
 	public static byte[] ReadX(int unit, int xmem, int offset, int len) { return Read(unit, XDATA, gps12stub_xmem(unit, xmem) + offset, len); }

@@ -1,4 +1,3 @@
-using System;
 using System.Drawing;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -11,13 +10,6 @@ public class TargetTests
 	// Memory table indexes and user store offsets, as gps12r.cs lays them out
 	const int GNSS = 0, OSC = 1, USTORE = 2, SSTORE = 3, ALARM = 4, POWER = 5, REAR = 6, GFAIL = 9;
 	const int US_GNS = 762, US_OSC = 770, US_GUI = 775, US_USO = 777, US_POW = 780;
-
-	static IGps12Dev Plug(Action<int> setup = null)
-	{
-		Stub.gps12stub_units(1);
-		setup?.Invoke(0);
-		return Gps12DevsManager.GetTargetDevices().Single();
-	}
 
 	[Fact]
 	public void GetTargetDevicesConnectsTheUnitsSkipsOtherDevicesAndDropsUnpluggedOnes()
@@ -38,7 +30,7 @@ public class TargetTests
 	[Fact]
 	public void BaseInfoIsReadOnConnect()
 	{
-		var d = Plug(u =>
+		var d = Stub.Plug(u =>
 		{
 			Stub.WriteX(u, USTORE, US_GNS, 45); // time zone +3 h
 			Stub.BaseInfo(u, 2, 0, 15, 8, 9, 10, 0x07, 0xE9, 1, 0,
@@ -69,7 +61,7 @@ public class TargetTests
 	[Fact]
 	public void OscillatorWritesLandInTheUserStoreAndReadsFollowTheUnit()
 	{
-		var d = Plug();
+		var d = Stub.Plug();
 		d.Oscr.Mode = GPS12_OSCMODE.MANHOVER;
 		d.Oscr.PPSOffset = -20;
 
@@ -90,7 +82,7 @@ public class TargetTests
 	[Fact]
 	public void GnssReadsPositionSatellitesAndShiftedTimeAndWritesToFlash()
 	{
-		var d = Plug(u => Stub.WriteX(u, USTORE, US_GNS, 45));
+		var d = Stub.Plug(u => Stub.WriteX(u, USTORE, US_GNS, 45));
 		byte[] g = new byte[479];
 		new byte[] { 0, 3, 0, 0, 0, 0x0E, 0x10, 0, 15, 30, 22, 7, 3, 0x07, 0xE8,
 			33, 0x80 | 51, 0x40, 0xA8, 0, 0, 151, 0x80 | 12, 0x41, 0x20, 0, 0,
@@ -116,7 +108,7 @@ public class TargetTests
 	[Fact]
 	public void AlarmLogChainIsReadNewestFirstAndCleared()
 	{
-		var d = Plug();
+		var d = Stub.Plug();
 		byte[] store = new byte[786];
 		for (int i = 0; i < 3; i++) // logs in slots 0..2, 2 the newest and still open
 			new byte[] { (byte)i, 0, 0, (byte)(10 + i), (byte)(1 + i), 5, 0x07, 0xE4, 0, 0, 11, 1, 5, (byte)(i == 2 ? 0xFF : 0x07), (byte)(i == 2 ? 0xFF : 0xE4) }.CopyTo(store, 10 + 15 * i);
@@ -144,7 +136,7 @@ public class TargetTests
 	[Fact]
 	public void PowerPortBitsGiveTheSourcesAndWritesApplyConditioning()
 	{
-		var d = Plug(u => Stub.WriteX(u, POWER, 0, 0x00, 0x00, 75, 0, 0, 0, 0x10));
+		var d = Stub.Plug(u => Stub.WriteX(u, POWER, 0, 0x00, 0x00, 75, 0, 0, 0, 0x10));
 
 		Assert.True(d.PowerRead(false));
 		Assert.Equal(GPS12_POWSRC.BATTERY, d.Power.Active);
@@ -166,7 +158,7 @@ public class TargetTests
 	[Fact]
 	public void UserReadsOptionsAndVersionsAndWritesTheStore()
 	{
-		var d = Plug(u =>
+		var d = Stub.Plug(u =>
 		{
 			Stub.WriteX(u, REAR, 0, 1, 20);
 			Stub.Write(u, Stub.LANGUAGE, 0xFFE2, 2, 7);
@@ -192,7 +184,7 @@ public class TargetTests
 	[Fact]
 	public void SystemReadsFailureFlagsAndWritesTheFlashStore()
 	{
-		var d = Plug(u => Stub.WriteX(u, GFAIL, 0, 0, 1, 0));
+		var d = Stub.Plug(u => Stub.WriteX(u, GFAIL, 0, 0, 1, 0));
 		Assert.True(d.Syst.GenFailGNSS);
 		Assert.False(d.Syst.GenFailOsc);
 
@@ -210,7 +202,7 @@ public class TargetTests
 	[Fact]
 	public void ResetOpensTheUnitAgain()
 	{
-		var d = Plug();
+		var d = Stub.Plug();
 		Assert.True(d.SystResetMCU());
 		Assert.True(d.SystRead(false));
 		Assert.Equal(100001u, d.Syst.SerialNum);
@@ -219,7 +211,7 @@ public class TargetTests
 	[Fact]
 	public void SnapshotPixelsFollowTheLcdBytes()
 	{
-		var d = Plug(u =>
+		var d = Stub.Plug(u =>
 		{
 			Stub.Write(u, Stub.XDATA, 0x7000, 0x80);
 			Stub.Write(u, Stub.XDATA, 0x7000 + 41 * 96 + 39, 0x01);
@@ -237,14 +229,14 @@ public class TargetTests
 	[Fact]
 	public void SelfTestPassesOnAUnitWithThePcaFeature()
 	{
-		var d = Plug(u => Stub.WriteX(u, SSTORE, 4, 0, 1, 0, 0));
+		var d = Stub.Plug(u => Stub.WriteX(u, SSTORE, 4, 0, 1, 0, 0));
 		Assert.Equal(12, Regex.Matches(d.TestsRun(), "\tOK\n").Count);
 	}
 
 	[Fact]
 	public void RawReadAndWriteOfABlock()
 	{
-		var d = Plug(u => Stub.WriteX(u, OSC, 0, 9, 8, 7));
+		var d = Stub.Plug(u => Stub.WriteX(u, OSC, 0, 9, 8, 7));
 		byte[] buffer = new byte[3];
 		Assert.True(d.RawRead(GPS12_XMEM.OSC, buffer));
 		Assert.Equal(new byte[] { 9, 8, 7 }, buffer);
@@ -257,7 +249,7 @@ public class TargetTests
 	public void DisconnectStopsTheUnitAndTheWatchIsANoOpHere()
 	{
 		Gps12DevsManager.Initialize();
-		var d = Plug();
+		var d = Stub.Plug();
 		Assert.Null(d.GetEmulatorParams());
 
 		d.Disconnect();
