@@ -63,6 +63,21 @@ public class LoaderTests
 		Assert.Equal(new byte[] { 2, 4 }, new[] { d.User.VerLpMajor, d.User.VerLpMinor });
 	}
 
+	[Fact]
+	public void AFailedUploadStopsWhereItFailedAndIsNotFinalized()
+	{
+		var d = Stub.Plug();
+		var info = HexFile(Record(0, 0x9000, 0x55), Record(0, 0xFFE2, 2, 4, (byte)GPS12_HEXTYPE.LP, 5));
+		Assert.True(d.LoaderInit(info));
+		Stub.gps12stub_unplug(0);
+
+		Assert.False(d.LoaderLoad(info));
+		Assert.Equal(GPS12_LDRERRS.COMMERROR, info.Result);
+		Assert.Equal(GPS12_LDRSTATE.PREPARING, info.State);
+		Assert.Equal(0.0, info.Progress);
+		Assert.Equal(0u, d.State & GPS12_DEVSTATE.UPLOADING);
+	}
+
 	[Theory]
 	[InlineData("missing", GPS12_LDRERRS.NOFILE)]
 	[InlineData(":0180000055FF", GPS12_LDRERRS.BADFILE)]  // wrong checksum

@@ -53,9 +53,9 @@ internal class Gps12DeviceTarget : IGps12Dev
         else
             result = LoaderLoadAuxFW(info);
 
-        result &= LoaderVerify(info);
+        result = result && LoaderVerify(info);
 
-        result &= LoaderFinalize(info);
+        result = result && LoaderFinalize(info);
 
         m_State &= ~GPS12_DEVSTATE.UPLOADING;
 
