@@ -121,9 +121,9 @@ internal class Gps12DeviceTarget : IGps12Dev
         byte[] mem = new byte[4];
         Utils.ByteArrayFill(mem, 0xaa);
 
-        ushort PENALTY = 65503;
+        ushort address = 65503;
 
-        if (!Write(LoaderGetPage(info.Type), PENALTY, 2, mem))
+        if (!Write(LoaderGetPage(info.Type), address, 2, mem))
             return false;
 
         Utils.ByteArrayFill(mem, 0x00);
@@ -178,22 +178,22 @@ internal class Gps12DeviceTarget : IGps12Dev
 
         Utils.ByteArrayFill(buff, 0x00);
 
-        ushort PENALTY = 65503;
-        if (!Write(GPS12_PAGE.BOOT, PENALTY, 2, buff))
+        ushort address = 65503;
+        if (!Write(GPS12_PAGE.BOOT, address, 2, buff))
         {
             info.Result = GPS12_LDRERRS.COMMERROR;
             return false;
         }
 
-        PENALTY = 0x8100;
+        address = 0x8100;
         for (int i = 0; i < 4 && GPS12_LDRERRS.OK == info.Result; i++)
         {
-            if (!Erase(GPS12_PAGE.BOOT, PENALTY))
+            if (!Erase(GPS12_PAGE.BOOT, address))
             {
                 info.Result = GPS12_LDRERRS.COMMERROR;
             }
 
-            PENALTY += 8192; // each next page
+            address += 8192; // each next page
 
             info.Progress += 2;
         }
@@ -1045,12 +1045,12 @@ internal class Gps12DeviceTarget : IGps12Dev
 
         Color black = Color.Black, white = Color.White;
 
-        for (int y_byte = 0; y_byte < 40; y_byte++)
+        for (int x_byte = 0; x_byte < 40; x_byte++)
         {
             for (int y_row = 0; y_row < 97; y_row++)
             {
-                byte row = buff[y_row * 41 + y_byte];
-                int start_x = 8 * y_byte;
+                byte row = buff[y_row * 41 + x_byte];
+                int start_x = 8 * x_byte;
                 for (int i = 0; i < 8; i++)
                     bmp.SetPixel(start_x + 7 - i, y_row, ((row & (1 << i)) == 0) ? black : white);
             }
