@@ -121,7 +121,7 @@ internal class Gps12DeviceTarget : IGps12Dev
         byte[] mem = new byte[4];
         Utils.ByteArrayFill(mem, 0xaa);
 
-        ushort address = 65503;
+        ushort address = (ushort)(FSADDR_STORAGE + LDR_ADDR_CONST_APP_STATUS);
 
         if (!Write(LoaderGetPage(info.Type), address, 2, mem))
             return false;
@@ -178,7 +178,7 @@ internal class Gps12DeviceTarget : IGps12Dev
 
         Utils.ByteArrayFill(buff, 0x00);
 
-        ushort address = 65503;
+        ushort address = (ushort)(FSADDR_STORAGE + LDR_ADDR_CONST_APP_STATUS);
         if (!Write(GPS12_PAGE.BOOT, address, 2, buff))
         {
             info.Result = GPS12_LDRERRS.COMMERROR;
@@ -280,7 +280,7 @@ internal class Gps12DeviceTarget : IGps12Dev
 
         // Take in account new PPS offset
         byte[] buff = new byte[1]{ 1 };
-        return Write(GPS12_PAGE.XDATA, (ushort)(m_XMemory[1] + 47), 1, buff);
+        return Write(GPS12_PAGE.XDATA, (ushort)(m_XMemory[(int)GPS12_XMEM.OSC] + 47), 1, buff);
     }
 
     #endregion
@@ -726,7 +726,7 @@ internal class Gps12DeviceTarget : IGps12Dev
         if (null == store)
             return false;
 
-        for (int i = 0; i < 10; i++)
+        for (int i = 0; i < (int)GPS12_ALATYPE.COUNT; i++)
             store[USTORE_OFFSET_ALA + i] = (byte)m_Alarm.Setup[i];
 
         return UStoreWrite(bFlash, store);
@@ -776,7 +776,7 @@ internal class Gps12DeviceTarget : IGps12Dev
 
         // Setup params
 
-        for (index = 0; index < 10; index++)
+        for (index = 0; index < (int)GPS12_ALATYPE.COUNT; index++)
             m_Alarm.Setup[index] = (GPS12_ALASETUP)store[index];
 
         // Logs
@@ -943,7 +943,7 @@ internal class Gps12DeviceTarget : IGps12Dev
         {
             byte[] data = new byte[POWER_XDATA_SIZE];
 
-            ushort address = m_XMemory[5];
+            ushort address = m_XMemory[(int)GPS12_XMEM.POWERS];
             if (!Read(GPS12_PAGE.XDATA, address, (ushort)data.Length, data))
                 return false;
 
