@@ -68,7 +68,7 @@ namespace Solteno.GPS12Usb
 
 		private void AlarmAddLog(GPS12_ALATYPE type)
 		{
-			if ((byte)GPS12_ALASETUP.DISABLED == (byte)m_Alarm.Setup[(int)type])
+			if (GPS12_ALASETUP.DISABLED == m_Alarm.Setup[(int)type])
 				return;
 
 			for (int i = 49; i > 0; i--)
@@ -122,7 +122,7 @@ namespace Solteno.GPS12Usb
 			if (str.Length > 6)
 				str = str.Remove(6, str.Length - 6);
 			m_Syst.m_SerialNum = Convert.ToUInt32(str);
-			m_State = connected ? (uint)GPS12_DEVSTATE.CONNECTED : (uint)GPS12_DEVSTATE.DISCONNECTED;
+			m_State = connected ? GPS12_DEVSTATE.CONNECTED : GPS12_DEVSTATE.DISCONNECTED;
 			m_User.FrontOutputs = GPS12_FRONTOUT.MHZ2048;
 			AlarmInit();
 			ReadBaseInfo(true);
@@ -203,12 +203,12 @@ namespace Solteno.GPS12Usb
 
 		public override void Disconnect()
 		{
-			m_State = (uint)(GPS12_DEVSTATE.DISCONNECTED);
+			m_State = GPS12_DEVSTATE.DISCONNECTED;
 		}
 
 		public override IGps12DevEmuParams GetEmulatorParams()
 		{
-			return this as IGps12DevEmuParams;
+			return this;
 		}
 
 		public override bool RawRead(GPS12_XMEM memory, byte[] buffer)

@@ -61,7 +61,7 @@ namespace Solteno.GPS12Usb
 
 			foreach (string i in paths)
 				if (-1 != i.IndexOf(Gps12rTargetHid.DEV_VIDPD))
-					m_DevsList.Add(new Gps12DeviceTarget(i as string, true));
+					m_DevsList.Add(new Gps12DeviceTarget(i, true));
 
 			return m_DevsList;
         }
@@ -78,7 +78,7 @@ namespace Solteno.GPS12Usb
 			    }
 			    foreach (IGps12Dev i in m_DevsList)
 			    {
-			        if ((i.State & (uint)GPS12_DEVSTATE.UPLOADING) != 0)
+			        if ((i.State & GPS12_DEVSTATE.UPLOADING) != 0)
 			            return;
 			    }
 			    List<string> paths = HidUsb.GetDevsPaths();

@@ -83,7 +83,7 @@ internal class Gps12DeviceTarget : IGps12Dev
         // 100% verification progress takes the remaining 30% of the common
         // loading process since at the beginning of the Load() we set progress
         // to Br30%Ar70%
-        info.Progress = 70 + (int)(0.3 * (double)progress);
+        info.Progress = 70 + (int)(0.3 * progress);
     }
 
     private bool LoaderVerify(GPS12_LdrInfo info)
@@ -128,7 +128,7 @@ internal class Gps12DeviceTarget : IGps12Dev
 
         Utils.ByteArrayFill(mem, 0x00);
 
-        if (!Write(GPS12_PAGE.XDATA, (ushort)LDR_ADDR_IAP_NEEDUPL, 4, mem))
+        if (!Write(GPS12_PAGE.XDATA, LDR_ADDR_IAP_NEEDUPL, 4, mem))
             return false;
 
         return SystResetMCU();
@@ -208,7 +208,7 @@ internal class Gps12DeviceTarget : IGps12Dev
         // Uploading takes 60% of the common loading process
         // i.e. goes after tasks that takes 10% and before jobs that
         // take the remaining 30%
-        info.Progress = 10 + (int)(0.6 * (double)progress);
+        info.Progress = 10 + (int)(0.6 * progress);
     }
 
     private bool LoaderLoadMainUpload(GPS12_LdrInfo info)
@@ -243,8 +243,6 @@ internal class Gps12DeviceTarget : IGps12Dev
 
         index = (UInt16)(USTORE_OFFSET_OSC - USTORE_SIZE_ALA);
         m_Oscr.PPSOffset = (int)ArrayToUInt32(storeBase, index);
-        
-        index = (UInt16)(USTORE_OFFSET_OSC - USTORE_SIZE_ALA);
         m_Oscr.Mode = (GPS12_OSCMODE)storeBase[index + 4];
 
         byte[] info = ReadXData(GPS12_XMEM.OSC, OSC_XDATA_SIZE);
@@ -338,7 +336,7 @@ internal class Gps12DeviceTarget : IGps12Dev
         if (null == m_Hid)
             return false;
 
-        m_Hid.Report[0] = (byte)0;
+        m_Hid.Report[0] = 0;
         if (page == GPS12_PAGE.XDATA)
             m_Hid.Report[1] = (byte)(read ? 6 : 5);
         else
@@ -376,7 +374,7 @@ internal class Gps12DeviceTarget : IGps12Dev
             if (!m_Hid.GetReport())
                 return false;
 
-            if (m_Hid.Report[1] != (byte)0)
+            if (m_Hid.Report[1] != 0)
                 return false;
 
             chunkSize = System.Math.Min(bytesToRead, Gps12rTargetHid.REPORT_DATA_SIZE);
@@ -427,8 +425,8 @@ internal class Gps12DeviceTarget : IGps12Dev
 
         while (bytesToWrite > 0)
         {
-            m_Hid.Report[0] = (byte)0;
-            m_Hid.Report[1] = (byte)0;
+            m_Hid.Report[0] = 0;
+            m_Hid.Report[1] = 0;
 
             chunkSize = System.Math.Min(bytesToWrite, Gps12rTargetHid.REPORT_DATA_SIZE);
 
@@ -455,8 +453,8 @@ internal class Gps12DeviceTarget : IGps12Dev
         if (null == m_Hid)
             return false;
 
-        m_Hid.Report[0] = (byte)0;
-        m_Hid.Report[1] = (byte)2;
+        m_Hid.Report[0] = 0;
+        m_Hid.Report[1] = 2;
         m_Hid.Report[2] = (byte)page;
 
         UInt16ToArray(address, m_Hid.Report, 3);
@@ -474,13 +472,13 @@ internal class Gps12DeviceTarget : IGps12Dev
         if (null == m_Hid)
             return;
 
-        m_Hid.Report[0] = (byte)0;
-        m_Hid.Report[1] = (byte)9;
+        m_Hid.Report[0] = 0;
+        m_Hid.Report[1] = 9;
 
         if (!m_Hid.SetReport() || !m_Hid.GetReport())
             return;
 
-        if (m_Hid.Report[1] != (byte)0)
+        if (m_Hid.Report[1] != 0)
             return;
 
         for (uint i = 0; i < m_XMemory.Length; i++)
@@ -620,14 +618,14 @@ internal class Gps12DeviceTarget : IGps12Dev
 
     public override bool ReadBaseInfo(bool remoteState)
     {
-        m_Hid.Report[0] = (byte)0;
-        m_Hid.Report[1] = (byte)10;
+        m_Hid.Report[0] = 0;
+        m_Hid.Report[1] = 10;
         m_Hid.Report[2] = (byte)(remoteState ? 1 : 0);
 
         if (!m_Hid.SetReport() || !m_Hid.GetReport())
             return false;
 
-        if (m_Hid.Report[1] != (byte)0)
+        if (m_Hid.Report[1] != 0)
             return false;
 
         // Osc section
@@ -670,9 +668,9 @@ internal class Gps12DeviceTarget : IGps12Dev
 
         switch (active)
         {
-        case (byte)0x02: m_Power.m_Active = GPS12_POWSRC.VDC48; break;
-        case (byte)0x04: m_Power.m_Active = GPS12_POWSRC.BATTERY; break;
-        case (byte)0x08: m_Power.m_Active = GPS12_POWSRC.VDC12; break;
+        case 0x02: m_Power.m_Active = GPS12_POWSRC.VDC48; break;
+        case 0x04: m_Power.m_Active = GPS12_POWSRC.BATTERY; break;
+        case 0x08: m_Power.m_Active = GPS12_POWSRC.VDC12; break;
         default:         m_Power.m_Active = GPS12_POWSRC.VAC110240; break;
         }
 
@@ -794,11 +792,11 @@ internal class Gps12DeviceTarget : IGps12Dev
         m_Alarm.m_LogsTotal = 0;
         while (start_index != 50 && m_Alarm.m_LogsTotal < 50)
         {
-            GPS12_ALALOG log = m_Alarm.Logs[(int)(m_Alarm.m_LogsTotal++)];
+            GPS12_ALALOG log = m_Alarm.Logs[m_Alarm.m_LogsTotal++];
 
             index = 10 + helper_index * USTORE_SIZE_ALA_LOG;
 
-            log.alarm = (GPS12_ALATYPE)store[(int)index];
+            log.alarm = (GPS12_ALATYPE)store[index];
             index ++;
 
             this.ArrayToDateTime(store, (uint)index, log.start); index += 7;
@@ -864,7 +862,7 @@ internal class Gps12DeviceTarget : IGps12Dev
 
         // Uploading takes 70% of the common loading process
         // i.e. starts at the beginning and takes 70% of the whole.
-        info.Progress = (int)(0.7 * (double)progress);
+        info.Progress = (int)(0.7 * progress);
     }
 
     private bool LoaderLoadAuxUpload(GPS12_LdrInfo info)
@@ -1037,7 +1035,7 @@ internal class Gps12DeviceTarget : IGps12Dev
     public override Bitmap SystGetSnapshot()
     {
         byte[] buff = new byte[41 * 97];
-        ushort address = (ushort)0x7000;
+        ushort address = 0x7000;
         if (!Read(GPS12_PAGE.XDATA, address, (ushort)buff.Length, buff))
             return null;
 
@@ -1211,7 +1209,7 @@ internal class Gps12DeviceTarget : IGps12Dev
     {
         UInt16 value;
 
-        value = (UInt16)(buff[index + 1]);
+        value = buff[index + 1];
         value |= (UInt16)(buff[index] << 8);
 
         return value;
@@ -1229,7 +1227,7 @@ internal class Gps12DeviceTarget : IGps12Dev
     {
         UInt32 value;
 
-        value = (UInt32)buff[index + 3];
+        value = buff[index + 3];
         value |= (UInt32)(buff[index + 2] << 8);
         value |= (UInt32)(buff[index + 1] << 16);
         value |= (UInt32)(buff[index] << 24);
@@ -1285,7 +1283,7 @@ internal class Gps12DeviceTarget : IGps12Dev
 
     private int DevToTimeZone(byte devTimeZone)
     {
-        int timeZone = m_User.TimeZoneStep * (int)devTimeZone;
+        int timeZone = m_User.TimeZoneStep * devTimeZone;
         return (timeZone <= 12 * 60) ? (-timeZone) : (1500 - timeZone + m_User.TimeZoneStep);
     }
 
@@ -1475,9 +1473,9 @@ internal class Gps12DeviceTarget : IGps12Dev
 
     private void GNSSArrToSat(byte[] buff, uint index, GPS12_GNSSSATELLITE sat)
     {
-        sat.Signal = (double)buff[index + 1] * 0.1 + (double)buff[index];
-        sat.Azimuth = (double)ArrayToUInt16(buff, index + 2) + (double)buff[index + 6] * 0.1;
-        sat.Elevation = (double)ArrayToUInt16(buff, index + 4) + (double)buff[index + 7] * 0.1;
+        sat.Signal = buff[index + 1] * 0.1 + buff[index];
+        sat.Azimuth = ArrayToUInt16(buff, index + 2) + buff[index + 6] * 0.1;
+        sat.Elevation = ArrayToUInt16(buff, index + 4) + buff[index + 7] * 0.1;
     }
 
     private void GNSSArrToCoord(byte[] buff, uint index, GPS12_COORDS coord, bool latitude)
