@@ -81,8 +81,7 @@ internal class Gps12DeviceTarget : IGps12Dev
         GPS12_LdrInfo info = (GPS12_LdrInfo)param;
 
         // 100% verification progress takes the remaining 30% of the common
-        // loading process since at the beginning of the Load() we set progress
-        // to Br30%Ar70%
+        // loading process, after the upload that brings the progress to 70%
         info.Progress = 70 + (int)(0.3 * progress);
     }
 
@@ -308,7 +307,7 @@ internal class Gps12DeviceTarget : IGps12Dev
 
     public override void Disconnect()
     {
-        // Clear the bit, see ../common/igps12.cs for bit meaning
+        // Clear the bit, see GPS12_DEVSTATE for bit meaning
         m_State = 0;
 
         // Board has been switched off
