@@ -308,7 +308,7 @@ internal class Gps12DeviceTarget : IGps12Dev
     public override void Disconnect()
     {
         // Clear the bit, see GPS12_DEVSTATE for bit meaning
-        m_State = 0;
+        m_State = GPS12_DEVSTATE.DISCONNECTED;
 
         // Board has been switched off
 
